@@ -1,3 +1,4 @@
+using Lanralin;
 using Microsoft.Win32;
 using System.Security.AccessControl;
 using System.Security.Principal;

@@ -1,0 +1,7 @@
+namespace Solvelin.Ace.UI
+{
+    public enum SkinChangeKind
+    {
+        All
+    }
+}
