@@ -1111,10 +1111,10 @@ namespace Lanralin
             if (!Path.IsPathRooted(fileName))
                 return Path.Combine(userFolder, fileName);
 
-            // The match is case-insensitive, but the whole result comes back lower-cased, user
-            // folder part included. Example: AceAppData "C:\App\ApplicationData" and
-            // "C:\App\ApplicationData\X.xml" become "<userFolder>\x.xml".
-            string temp = fileName.ToLower().Replace(AceAppData.ToLower(), userFolder);
+            // The AceAppData prefix is matched case-insensitively and swapped for the user folder;
+            // the rest of the path stays as given. Example: AceAppData "C:\App\ApplicationData"
+            // and "C:\App\ApplicationData\X.xml" become "<userFolder>\X.xml".
+            string temp = IsRootedSysPath(fileName) ? userFolder + fileName.Substring(AceAppData.Length) : fileName;
             // If the replacement left the path under the application data folder, null is returned
             // so that no write can be aimed there.
             if (IsRootedSysPath(temp))
@@ -1324,6 +1324,10 @@ namespace Lanralin
 
         public string FindUserFile(string userName, string fname, string dir)
         {
+            // Without a user data folder there is no user file to find.
+            if (!IsValidUserAppData())
+                return null;
+
             userName = StripUser(userName);
             string result;
 
@@ -1340,8 +1344,6 @@ namespace Lanralin
                 }
             }
 
-            // If UserAppData is null, Path.Combine throws here. When dir is empty and UserAppData
-            // is null, Directory.Exists(null) returns false, so null is returned.
             string userDir = UserAppData;
             if (!string.IsNullOrEmpty(dir))
                 userDir = Path.Combine(userDir, dir);
@@ -1364,7 +1366,7 @@ namespace Lanralin
 
             userName = StripUser(userName);
 
-            HashSet<string> dirsSet = new HashSet<string>();
+            HashSet<string> dirsSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             if (IsValidUserAppData())
             {
@@ -1389,18 +1391,14 @@ namespace Lanralin
                 return;
 
             string[] subDirs = Directory.GetDirectories(fullPath);
-            string fullPathLower = fullPath.ToLower();
 
             string reletiveSubDir;
             foreach (var subDir in subDirs)
             {
-                // Both sides are lower-cased before the parent path is removed, so the names put
-                // in the set are always lower case. The same folder name coming from the per-user,
-                // shared and application roots therefore counts once, whatever its casing.
-                reletiveSubDir = subDir.ToLower().Replace(fullPathLower, "");
-                // Removing every backslash turns "\sub" into "sub". A subfolder name shown to
-                // callers never carries a separator.
-                reletiveSubDir = reletiveSubDir.Replace("\\", "");
+                // The bare folder name, as it stands on disk. The set ignores case, so the same
+                // folder name coming from the per-user, shared and application roots counts once,
+                // whatever its casing.
+                reletiveSubDir = Path.GetFileName(subDir);
 
                 if (!dirsSet.Contains(reletiveSubDir))
                     dirsSet.Add(reletiveSubDir);
