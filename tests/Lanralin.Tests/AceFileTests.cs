@@ -32,7 +32,7 @@ public class AceFileFixture : IDisposable
         return path;
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         Ace.Init(null);
         Directory.Delete(Root, true);
