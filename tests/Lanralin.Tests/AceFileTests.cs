@@ -353,6 +353,7 @@ public class AceFileCleanerTests : AceFileFixture
         for (int i = 0; i < 100 && !done(); i++)
             Thread.Sleep(50);
         Assert.True(done());
+        Thread.Sleep(100); // the cleaner logs its last deletion after it
     }
 
     [Fact]
