@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -16,7 +17,7 @@ public class WebTests : AceFileFixture
 
     string Serve(string mode)
     {
-        Put(Path.Combine(Folder, "users.txt"), "bob secret\n");
+        Put(Path.Combine(Folder, "users.txt"), "bob secret\nann a&b+c%d\n");
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -96,6 +97,7 @@ public class WebTests : AceFileFixture
         Assert.Empty(info);
         Assert.True(helper.Login(url, "bob", "secret", "Prog"));
         Assert.Equal("", helper.ConnectionError);
+        Assert.True(new IISPermsHelper("none").Login(url, "ann", "a&b+c%d", "Prog"));
         info["reports"] = "";
         string token = helper.GetToken(url, "Prog", "pc", null, "core1", ref info);
         Assert.Equal(32, token.Length);
@@ -105,8 +107,35 @@ public class WebTests : AceFileFixture
         Assert.StartsWith("!error!", helper.RenewToken(url, token));
     }
 
+    // A proxy that nothing listens on, for requests that should go through no proxy
+    class DeadProxy : IWebProxy
+    {
+        public ICredentials Credentials { get; set; }
+        public Uri GetProxy(Uri uri) { return new Uri("http://127.0.0.1:1/"); }
+        public bool IsBypassed(Uri uri) { return false; }
+    }
+
     [Fact]
     public void DownloadsKeepALocalFolderInStep()
+    {
+        // Under a culture whose dates differ from the listing's, and with a default proxy that
+        // the helper's proxy mode "none" must pass by.
+        var culture = CultureInfo.DefaultThreadCurrentCulture;
+        var proxy = WebRequest.DefaultWebProxy;
+        CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("ja-JP");
+        WebRequest.DefaultWebProxy = new DeadProxy();
+        try
+        {
+            DownloadInStep();
+        }
+        finally
+        {
+            CultureInfo.DefaultThreadCurrentCulture = culture;
+            WebRequest.DefaultWebProxy = proxy;
+        }
+    }
+
+    void DownloadInStep()
     {
         string url = Serve("dealer");
         var time = new DateTime(2024, 1, 2, 15, 4, 0);

@@ -109,8 +109,7 @@ namespace Lanralin.Web
                 string loginHtmlCode = sr.ReadToEnd();
                 sr.Close();
 
-                if (loginHtmlCode.Contains("__VIEWSTATE"))
-                    m_IIS = true;
+                m_IIS = loginHtmlCode.Contains("__VIEWSTATE");
 
                 string VIEWSTATE = null;
                 string EVENTVALIDATION = null;
@@ -129,13 +128,13 @@ namespace Lanralin.Web
                 {
                     sendingData =
                         string.Format("__EVENTTARGET=&__EVENTARGUMENT=&__VIEWSTATE={0}&__EVENTVALIDATION={1}&{2}={3}&{4}={5}&{6}={7}",
-                        VIEWSTATE, EVENTVALIDATION, UserNameVariable, user, PasswordVariable, password, LoginButtonVariable, LoginButtonValue);
+                        VIEWSTATE, EVENTVALIDATION, UserNameVariable, HttpUtility.UrlEncode(user), PasswordVariable, HttpUtility.UrlEncode(password), LoginButtonVariable, LoginButtonValue);
                 }
                 else
                 {
                     sendingData =
                         string.Format("username={0}&password={1}&program={2}&login=login",
-                        user, password, software.ToLower());
+                        HttpUtility.UrlEncode(user), HttpUtility.UrlEncode(password), HttpUtility.UrlEncode(software.ToLower()));
                 }
 
                 httpWebRequest = WebRequest.Create(url) as HttpWebRequest;
@@ -156,6 +155,7 @@ namespace Lanralin.Web
                 {
                     ConnectionError = "!iiserr!login!http response";
                     Logger.WriteError("Failed to login to {0}. Http error = {1} {2}", url, webResponse.StatusCode, webResponse.StatusDescription);
+                    webResponse.Close();
                     return false;
                 }
 
@@ -257,7 +257,7 @@ namespace Lanralin.Web
                     }
                     if (Regex.IsMatch(s, "^!error!")) 
                     {
-                        ConnectionError = "iiserr!token!" + s.Substring("!error!".Length);
+                        ConnectionError = "!iiserr!token!" + s.Substring("!error!".Length);
                     }
                     return s;
                 }
@@ -368,6 +368,8 @@ namespace Lanralin.Web
             string viewStateName = param;
             string region = "value=\"";
             int viewsStatePos = s.IndexOf(viewStateName);
+            if (viewsStatePos < 0)
+                return "";
             int regionPos = s.IndexOf(region, viewsStatePos);
             int valueBegin = regionPos + region.Length;
             int jj = s.IndexOf("\"", valueBegin);

@@ -233,6 +233,7 @@ namespace Lanralin.Web
                     Logger.WriteError("Failed to login to {0}. Http error = {1} {2}", url, httpWebResponse.StatusCode, httpWebResponse.StatusDescription);
                 }
 
+                webResponse.Close();
                 return "!error!http";
             }
 
@@ -407,7 +408,7 @@ namespace Lanralin.Web
                     continue;
 
                 date = Regex.Replace(date, "  ", " ");
-                if (!DateTime.TryParseExact(date, "M/d/yyyy h:mm tt", null, System.Globalization.DateTimeStyles.None, out fileInfo.Date))
+                if (!DateTime.TryParseExact(date, "M/d/yyyy h:mm tt", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out fileInfo.Date))
                 {
                     fileInfo.Date = DateTime.MinValue;
                 }
@@ -440,12 +441,17 @@ namespace Lanralin.Web
                 url = url + "/";
             url = url + name;
 
+            WebClient webClient = new WebClient();
+            string fnameTmp = null;
             try
             {
-                WebClient webClient = new WebClient();
+                // the proxy that SetReqProxy gives the helper's other requests
+                HttpWebRequest proxyRequest = WebRequest.Create(url) as HttpWebRequest;
+                SetReqProxy(proxyRequest);
+                webClient.Proxy = proxyRequest.Proxy;
                 
                 name = Path.GetFileName(name);
-                string fnameTmp = AceFile.Instance.GetTempFileName("", name);
+                fnameTmp = AceFile.Instance.GetTempFileName("", name);
                 webClient.DownloadFile(url, fnameTmp);
 
                 string fullF = Path.Combine(downDir, name);
@@ -455,6 +461,13 @@ namespace Lanralin.Web
             {
                 Logger.WriteException(ex, string.Format("exception in download file {0} from {1} to {2}", dfi.Name, url, downDir));
                 return false;
+            }
+            finally
+            {
+                webClient.Dispose();
+                // a temp file that was not moved into downDir
+                if (fnameTmp != null && File.Exists(fnameTmp))
+                    File.Delete(fnameTmp);
             }
         }
         #endregion
