@@ -417,7 +417,7 @@ namespace Lanralin
                 File.SetLastWriteTime(s, upgfi.LastWriteTime);
 
                 // prepare for extraction
-                ExtractZip(UpgradeFileNameFullPath, UpgradeFolder);
+                ExtractZip(s, UpgradeFolder);
                 return true;
             }
             catch (Exception ex)
@@ -478,7 +478,7 @@ namespace Lanralin
                 xmld.Load(fInfo);
 
                 XmlNode versNode = xmld.DocumentElement.SelectSingleNode("version");
-                for (int i = 0; i < versNode.Attributes.Count; i++)
+                for (int i = 0; versNode != null && i < versNode.Attributes.Count; i++)
                 {
                     XmlAttribute xa = versNode.Attributes[i];
                     if (String.Compare(xa.Name, "MinimumVersion", true) == 0)

@@ -94,10 +94,10 @@ public class UpgradeTests : AceFileFixture
 
     string Down { get { return Path.Combine(Root, "Down"); } }
 
-    Upgrader Start(string maxVersion)
+    Upgrader Start(string maxVersion, string info = null)
     {
         string src = Path.Combine(Root, "Src");
-        Put(Path.Combine(src, "info.dat"), "<upgrade><version MinimumVersion=\"v0.1\" MaximumVersion=\"" + maxVersion + "\"/></upgrade>");
+        Put(Path.Combine(src, "info.dat"), info ?? "<upgrade><version MinimumVersion=\"v0.1\" MaximumVersion=\"" + maxVersion + "\"/></upgrade>");
         Put(Path.Combine(src, "bin", "new.txt"), "new");
         Directory.CreateDirectory(Down);
         new FastZip().CreateZip(Path.Combine(Down, "upg.zip"), src, true, null);
@@ -137,6 +137,14 @@ public class UpgradeTests : AceFileFixture
         UpgradeManager.SaveLastUpgTime(DateTime.MinValue, conf);
         Assert.False(File.Exists(conf));
         Assert.Equal(DateTime.MinValue, UpgradeManager.GetLastUpgTime(conf));
+    }
+
+    [Fact]
+    public void OtherPlatformSkipsTheUpgradeWithoutAVersion()
+    {
+        var upg = Start(null, "<upgrade><platform Value=\"" + (Environment.Is64BitProcess ? "32" : "64") + "\"/></upgrade>");
+        upg.HandleUpgrade();
+        Assert.Equal(0, upg.Performed);
     }
 
     [Fact]
