@@ -772,14 +772,13 @@ namespace Lanralin
                 // A null resolver stops Load from fetching external DTDs or entities.
                 doc.XmlResolver = null;
                 doc.Load(sr);
-                // The reader is closed only after a successful load. On an exception it is left
-                // for garbage collection.
                 sr.Close();
                 success = true;
             }
             catch (Exception x)
             {
                 Logger.WriteException(x, string.Format("TryReadUserXmlFile {0} load/close failed", fname));
+                sr.Close();
             }
             if (success)
                 Logger.WriteVerbose("TryReadUserXmlFile - end ok");
@@ -817,12 +816,6 @@ namespace Lanralin
         public bool TryWriteUserXmlFile(string userName, XmlDocument doc, string fname, bool withOld)
         {
             Logger.WriteVerbose("TryWriteUserXmlFile {0} - start", fname);
-            AceTextStreamWriter writer = WriteUserFile(userName, fname, withOld);
-            if (writer == null)
-            {
-                Logger.WriteError("TryWriteUserXmlFile {0}- failed to get stream", fname);
-                return false;
-            }
             string outer = IndentDoc(doc);
             if (outer == null || !outer.Contains("<"))
             {
@@ -831,6 +824,12 @@ namespace Lanralin
                 outer = doc.OuterXml;
                 if (outer == null || !outer.Contains("<"))
                     throw new AceException("AceFile.TryWriteUserXmlFile() - Failed saving file {0} because xmldocument has a BAD outer xml", fname);
+            }
+            AceTextStreamWriter writer = WriteUserFile(userName, fname, withOld);
+            if (writer == null)
+            {
+                Logger.WriteError("TryWriteUserXmlFile {0}- failed to get stream", fname);
+                return false;
             }
             bool success = false;
             try
@@ -960,8 +959,8 @@ namespace Lanralin
                 StreamReader sr = OpenFile(userName, fname);
                 if (sr == null)
                     return false;
-                content = sr.ReadToEnd();
-                sr.Close();
+                try { content = sr.ReadToEnd(); }
+                finally { sr.Close(); }
             }
             catch
             {
@@ -1257,7 +1256,7 @@ namespace Lanralin
                     files = di.GetFiles (searchPattern, searchOption);
                 }
                 else {
-                    files = di.GetFiles ();
+                    files = di.GetFiles ("*", searchOption);
                 }
                 fInfos.AddRange(files);
             }

@@ -75,7 +75,7 @@ namespace Lanralin
                         Dictionary<string, FileInfo> toRemove = new Dictionary<string, FileInfo>();
 
                         // all files out of MaxTime
-                        if (MaxTime.TotalHours > 0)
+                        if (MaxTime.TotalHours >= 1)
                         {
                             foreach (FileInfo file in files)
                             {
@@ -113,7 +113,8 @@ namespace Lanralin
                         {
                             if (fileToRemove.LastAccessTime.AddSeconds(30) < DateTime.Now)
                             {
-                                fileToRemove.Delete();
+                                try { fileToRemove.Delete(); }
+                                catch (Exception ex) { Logger.WriteException(ex, "AceFileCleanup: could not delete file " + fileToRemove.FullName); continue; }
                                 Logger.WriteVerbose("AceFileCleanup: deleted file {0} (time={1})", fileToRemove.FullName, fileToRemove.LastWriteTime);
                             }
                         }
