@@ -194,7 +194,7 @@ namespace Lanralin
 
         protected void DelayTimerCallback(object state)
         {
-            m_DelayTimer.Change(-1, -1);
+            m_DelayTimer.Change(Timeout.Infinite, Timeout.Infinite);
             DoUpgrade();
         }
 
@@ -203,7 +203,7 @@ namespace Lanralin
             if (m_DelayTimer == null)
                 return;
 
-            m_DelayTimer.Change(-1, -1);
+            m_DelayTimer.Change(Timeout.Infinite, Timeout.Infinite);
             m_DelayTimer.Dispose();
         }
 

@@ -257,7 +257,7 @@ namespace Lanralin.Web
                 m_DownloadInfo.Url = url;
                 m_DownloadInfo.User = user;
                 m_DownloadInfo.LocalDir = localdir;
-                m_Timer = new System.Threading.Timer(DownloadTimer, null, 10000, -1);
+                m_Timer = new System.Threading.Timer(DownloadTimer, null, 10000, Timeout.Infinite);
             }
         }
 
@@ -268,7 +268,7 @@ namespace Lanralin.Web
                 if (m_Timer == null)
                     return;
 
-                m_Timer.Change(-1, -1);
+                m_Timer.Change(Timeout.Infinite, Timeout.Infinite);
                 m_Timer.Dispose();
                 m_Timer = null;
 
@@ -282,7 +282,7 @@ namespace Lanralin.Web
                 if (m_Timer == null)
                     return;
 
-                m_Timer.Change(-1, -1);
+                m_Timer.Change(Timeout.Infinite, Timeout.Infinite);
             }
 
             Logger.WriteVerbose("Checking download files...");
@@ -336,7 +336,7 @@ namespace Lanralin.Web
             lock (m_DownloadInfo)
             {
                 if (m_Timer != null)
-                    m_Timer.Change(10 * 60 * 1000, -1);
+                    m_Timer.Change(10 * 60 * 1000, Timeout.Infinite);
             }
         }
 
