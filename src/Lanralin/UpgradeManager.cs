@@ -12,14 +12,14 @@ namespace Lanralin
     public class ThreadPerfCPU
     {
         private long m_startTimeStamp;
-        private double m_CpuPercent;
+        private double m_CpuFraction;
         bool isStarted;
         long startKernelTime;
         long startUserTime;
 
         [System.Runtime.InteropServices.DllImport("kernel32.dll")]
         static extern bool GetThreadTimes(IntPtr threadHandle,
-         out long createionTime, out long exitTime,
+         out long creationTime, out long exitTime,
          out long kernelTime, out long userTime);
 
         [System.Runtime.InteropServices.DllImport("kernel32.dll")]
@@ -36,7 +36,7 @@ namespace Lanralin
 
         #region public properities
 
-        public double CPU { get { return m_CpuPercent; } }
+        public double CPU { get { return m_CpuFraction; } }
      
         #endregion
 
@@ -68,7 +68,7 @@ namespace Lanralin
                 return;
 
             double msecUsed = GetThreadTimes();
-            m_CpuPercent = msecUsed / tSinceLastTime;
+            m_CpuFraction = msecUsed / tSinceLastTime;
             m_startTimeStamp = m_StopWatch.ElapsedMilliseconds;
       }
 
@@ -76,11 +76,10 @@ namespace Lanralin
 
         private double GetThreadTimes()
         {
-            long createionTime, exitTime, kernelTime, userTime;
-            bool b = GetThreadTimes(threadHandle,
-                out createionTime, out exitTime,
-                out kernelTime, out userTime);
-            if (!b)
+            long creationTime, exitTime, kernelTime, userTime;
+            if (!GetThreadTimes(threadHandle,
+                out creationTime, out exitTime,
+                out kernelTime, out userTime))
                 throw new Exception("Failed to GetThreadTimes()");
 
             long kDt = kernelTime - startKernelTime;
@@ -89,8 +88,7 @@ namespace Lanralin
             long uDt = userTime - startUserTime;
             startUserTime = userTime;
 
-            var secs = (kDt + uDt) / 10000.0;
-            return secs;
+            return (kDt + uDt) / (double)TimeSpan.TicksPerMillisecond;
         }
     }
     #endregion
