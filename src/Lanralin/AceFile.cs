@@ -591,8 +591,7 @@ namespace Lanralin
 
             try
             {
-                StreamReader sr = new StreamReader(path);
-                return sr;
+                return new StreamReader(path);
             }
             catch
             {
@@ -674,7 +673,7 @@ namespace Lanralin
 
         public AceTextStreamWriter WriteUserFile(string userName, string fname, bool withOld)
         {
-            return WriteUserFile(userName, fname, withOld, (Encoding)null);
+            return WriteUserFile(userName, fname, withOld, null);
         }
 
         // 2011/06/11 - used when converting (at site.convert) to UTF8
@@ -858,8 +857,7 @@ namespace Lanralin
             XmlTextWriter tw = new XmlTextWriter(sw);
             tw.Formatting = Formatting.Indented;
             doc.Save(tw);
-            string result = sw.ToString();
-            return result;
+            return sw.ToString();
         }
 
         private static void LogBadXmlDoc(XmlDocument doc)
@@ -1372,35 +1370,35 @@ namespace Lanralin
                 if (!string.IsNullOrEmpty(userName))
                 {
                     string dataDir = Path.Combine(UserAppData, GetUserNameRelFolder(userName));
-                    SetReletiveSubDirs(dirsSet, Path.Combine(dataDir, dir));
+                    AddRelativeSubDirs(dirsSet, Path.Combine(dataDir, dir));
                 }
 
-                SetReletiveSubDirs(dirsSet, Path.Combine(UserAppData, dir));
+                AddRelativeSubDirs(dirsSet, Path.Combine(UserAppData, dir));
             }
-            SetReletiveSubDirs(dirsSet, Path.Combine(AceAppData, dir));
+            AddRelativeSubDirs(dirsSet, Path.Combine(AceAppData, dir));
 
             String[] result = new String[dirsSet.Count];
             dirsSet.CopyTo(result, 0);
             return result;
         }
 
-        private void SetReletiveSubDirs(HashSet<string> dirsSet, string fullPath)
+        private void AddRelativeSubDirs(HashSet<string> dirsSet, string fullPath)
         {
             if (!Directory.Exists(fullPath))
                 return;
 
             string[] subDirs = Directory.GetDirectories(fullPath);
 
-            string reletiveSubDir;
+            string relativeSubDir;
             foreach (var subDir in subDirs)
             {
                 // The bare folder name, as it stands on disk. The set ignores case, so the same
                 // folder name coming from the per-user, shared and application roots counts once,
                 // whatever its casing.
-                reletiveSubDir = Path.GetFileName(subDir);
+                relativeSubDir = Path.GetFileName(subDir);
 
-                if (!dirsSet.Contains(reletiveSubDir))
-                    dirsSet.Add(reletiveSubDir);
+                if (!dirsSet.Contains(relativeSubDir))
+                    dirsSet.Add(relativeSubDir);
             }
         }
 
