@@ -159,8 +159,7 @@ namespace Lanralin.Web
                     return false;
                 }
 
-                WebResponse resp2 = httpWebRequest.GetResponse();
-                sr = new StreamReader(resp2.GetResponseStream());
+                sr = new StreamReader(httpWebRequest.GetResponse().GetResponseStream());
                 loginHtmlCode = sr.ReadToEnd();
                 webResponse.Close();
 
@@ -235,14 +234,14 @@ namespace Lanralin.Web
                 SetReqProxy(httpWebRequest);
 
                 StreamReader sr = new StreamReader(httpWebRequest.GetResponse().GetResponseStream());
-                string Token = sr.ReadToEnd();
+                string response = sr.ReadToEnd();
                 sr.Close();
 
                 if(m_IIS)
                 {
                     XmlDocument xmld = new XmlDocument();
                     xmld.XmlResolver = null;
-                    xmld.LoadXml(Token);
+                    xmld.LoadXml(response);
                     string s = null;
                     foreach (XmlNode xn in xmld.DocumentElement.ChildNodes)
                     {
@@ -262,29 +261,27 @@ namespace Lanralin.Web
                     return s;
                 }
 
-                if (!Regex.IsMatch(Token, "^(.+?)@@@(.+)$"))
+                if (!Regex.IsMatch(response, "^(.+?)@@@(.+)$"))
                 {
-                    if (Regex.IsMatch(Token, "^!error!"))
+                    if (Regex.IsMatch(response, "^!error!"))
                     {
-                        ConnectionError = "!iiserr!token!" + Token.Substring("!error!".Length);
-                        return Token;
+                        ConnectionError = "!iiserr!token!" + response.Substring("!error!".Length);
+                        return response;
                     }
-                    var toks = fastJSON.json.ToObject<TokenDataJs>(Token);
+                    var tokenData = fastJSON.json.ToObject<TokenDataJs>(response);
                     if (info != null)
                     {
-                        info["CoreUrl"] = toks.CoreID;
-                        info["TorenUrl"] = toks.TorenID;
-                        foreach (var s in toks.Services.Keys)
-                            info[s] = toks.Services[s];
+                        info["CoreUrl"] = tokenData.CoreID;
+                        info["TorenUrl"] = tokenData.TorenID;
+                        foreach (var s in tokenData.Services.Keys)
+                            info[s] = tokenData.Services[s];
                     }
-                    return toks.Token;
+                    return tokenData.Token;
                 }
-                string what="", serv="";
+                string token = Regex.Match(response, "^(.+?)@@@(.+)$").Groups[1].Value;
+                string serviceList = Regex.Match(response, "^(.+?)@@@(.+)$").Groups[2].Value;
 
-                what = Regex.Match(Token, "^(.+?)@@@(.+)$").Groups[1].Value;
-                serv = Regex.Match(Token, "^(.+?)@@@(.+)$").Groups[2].Value;
-
-                var services = serv.Split('^');
+                var services = serviceList.Split('^');
                 foreach (string service in services)
                 {
                     if (!Regex.IsMatch(service, "^(\\w+)\\s*=\\s*(\\w+)@"))
@@ -300,7 +297,7 @@ namespace Lanralin.Web
                         servType = "CoreUrl";
                     info[servType] = servId;
                 }
-                return what;
+                return token;
             }
             catch (Exception ex)
             {
@@ -335,17 +332,17 @@ namespace Lanralin.Web
                 SetReqProxy(httpWebRequest);
 
                 StreamReader sr = new StreamReader(httpWebRequest.GetResponse().GetResponseStream());
-                string Token = sr.ReadToEnd();
+                string response = sr.ReadToEnd();
                 sr.Close();
 
                 if (m_IIS)
                 {
                     XmlDocument xmld = new XmlDocument();
                     xmld.XmlResolver = null;
-                    xmld.LoadXml(Token);
+                    xmld.LoadXml(response);
                     return xmld.DocumentElement.InnerText;
                 }
-                return Token;
+                return response;
             }
             catch (Exception ex)
             {
@@ -365,16 +362,14 @@ namespace Lanralin.Web
 
         private string ExtractParam(string s, string param)
         {
-            string viewStateName = param;
             string region = "value=\"";
-            int viewsStatePos = s.IndexOf(viewStateName);
-            if (viewsStatePos < 0)
+            int paramPos = s.IndexOf(param);
+            if (paramPos < 0)
                 return "";
-            int regionPos = s.IndexOf(region, viewsStatePos);
+            int regionPos = s.IndexOf(region, paramPos);
             int valueBegin = regionPos + region.Length;
-            int jj = s.IndexOf("\"", valueBegin);
-            string viewStateValue = HttpUtility.UrlEncodeUnicode(s.Substring(valueBegin, jj - valueBegin));
-            return viewStateValue;
+            int valueEnd = s.IndexOf("\"", valueBegin);
+            return HttpUtility.UrlEncodeUnicode(s.Substring(valueBegin, valueEnd - valueBegin));
         }
 
         public enum WebProxyMode { Default, None, DefaultCredentials, DefaultNetworkCredentials };
