@@ -237,9 +237,7 @@ namespace Lanralin.Web
                 return "!error!http";
             }
 
-            WebResponse finalResponse = webRequest.GetResponse();
-
-            StreamReader reader = new StreamReader(finalResponse.GetResponseStream());
+            StreamReader reader = new StreamReader(webRequest.GetResponse().GetResponseStream());
             string resp = reader.ReadToEnd();
             webResponse.Close();
             return resp;
@@ -396,7 +394,7 @@ namespace Lanralin.Web
             Regex regex = new Regex("<br>\\s*([^<>]*?)\\s+(\\d+)\\s*<a href=[^>]+>([^<]+)</a?", RegexOptions.IgnoreCase);
             MatchCollection matches = regex.Matches(resp);
 
-            List<DealerFileInfo> l = new List<DealerFileInfo>();
+            List<DealerFileInfo> files = new List<DealerFileInfo>();
             foreach (Match match in matches)
             {
                 DealerFileInfo fileInfo = new DealerFileInfo();
@@ -418,10 +416,10 @@ namespace Lanralin.Web
                     fileInfo.Size = 0;
                 }
 
-                l.Add(fileInfo);
+                files.Add(fileInfo);
             }
 
-            return l;
+            return files;
         }
 
         public class DealerFileInfo
@@ -454,8 +452,7 @@ namespace Lanralin.Web
                 fnameTmp = AceFile.Instance.GetTempFileName("", name);
                 webClient.DownloadFile(url, fnameTmp);
 
-                string fullF = Path.Combine(downDir, name);
-                return AceFile.MoveFileWithTime(fnameTmp, fullF, dfi.Date);
+                return AceFile.MoveFileWithTime(fnameTmp, Path.Combine(downDir, name), dfi.Date);
             }
             catch (Exception ex)
             {
