@@ -11,17 +11,17 @@ namespace FensaVio
 
         public static string GetFromRegistry(string productName,string regKey)
         {
-            string KeyBase = RegistryAppKey;
+            string keyPath = RegistryAppKey;
             if(!string.IsNullOrEmpty(productName))
             {
-                KeyBase += @"\" + productName;
+                keyPath += @"\" + productName;
             }
             string val=null;
-            using (RegistryKey regkey = Registry.CurrentUser.OpenSubKey(KeyBase))
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(keyPath))
             {
-                if (regkey == null)
+                if (key == null)
                     return null;
-                object value = regkey.GetValue(regKey);
+                object value = key.GetValue(regKey);
                 if (value != null)
                     val = value.ToString();
             }
@@ -30,23 +30,23 @@ namespace FensaVio
         }
         public static void SaveToRegistry(string productName, string regKey, object regVal)
         {
-            string KeyBase = RegistryAppKey;
+            string keyPath = RegistryAppKey;
             if (!string.IsNullOrEmpty(productName))
             {
-                KeyBase += @"\" + productName;
+                keyPath += @"\" + productName;
             }
-            RegistryKey regkey = Registry.CurrentUser.OpenSubKey(KeyBase, true);
-            if (regkey == null)
+            RegistryKey key = Registry.CurrentUser.OpenSubKey(keyPath, true);
+            if (key == null)
             {
-                regkey = Registry.CurrentUser.CreateSubKey(KeyBase);
-                if (regkey == null)
+                key = Registry.CurrentUser.CreateSubKey(keyPath);
+                if (key == null)
                 {
-                    Logger.WriteError("Cannot write to registry {0}", KeyBase);
+                    Logger.WriteError("Cannot write to registry {0}", keyPath);
                     return;
                 }
             }
-            regkey.SetValue(regKey, regVal);
-            regkey.Close();
+            key.SetValue(regKey, regVal);
+            key.Close();
         }
     }
 }

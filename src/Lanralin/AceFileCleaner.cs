@@ -53,13 +53,13 @@ namespace Lanralin
                     List<FileInfo> files = new List<FileInfo>();
 
                     // collect all files
-                    foreach (string Exp in Files)
+                    foreach (string pattern in Files)
                     {
                         DirectoryInfo dirInfo = new DirectoryInfo(AceFile.Instance.RunDir);
-                        files.AddRange(dirInfo.GetFiles(Exp, IncludeSubDirectories ? System.IO.SearchOption.AllDirectories : System.IO.SearchOption.TopDirectoryOnly));
+                        files.AddRange(dirInfo.GetFiles(pattern, IncludeSubDirectories ? System.IO.SearchOption.AllDirectories : System.IO.SearchOption.TopDirectoryOnly));
 
                         DirectoryInfo dirInfoApp = new DirectoryInfo(AceFile.Instance.UserAppData);
-                        files.AddRange(dirInfoApp.GetFiles(Exp, IncludeSubDirectories ? System.IO.SearchOption.AllDirectories : System.IO.SearchOption.TopDirectoryOnly));
+                        files.AddRange(dirInfoApp.GetFiles(pattern, IncludeSubDirectories ? System.IO.SearchOption.AllDirectories : System.IO.SearchOption.TopDirectoryOnly));
                     }
 
                     // sort files by last write time (oldest first)

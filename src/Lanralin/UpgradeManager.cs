@@ -359,7 +359,7 @@ namespace Lanralin
             }
 
             ReadUpgradeInfoFile();
-            if (!IsthisStationUpgrade())
+            if (!IsThisStationUpgrade())
             {
                 SaveLastUpgTime(m_UpgFileInfo.LastWriteTime);
                 Logger.WriteInfo("Upgrade file {0} is ignored - not this {1} station upgrade", m_UpgFileInfo.LastWriteTime, this.ProgramName);
@@ -402,7 +402,7 @@ namespace Lanralin
                     Directory.Delete(UpgradeFolder, true);
                 }
 
-                if (!TryCreatDirectory(5, UpgradeFolder))
+                if (!TryCreateDirectory(5, UpgradeFolder))
                 {
                     Logger.WriteError("could not create upgrade directory {0}", UpgradeFolder);
                     return false;
@@ -425,7 +425,7 @@ namespace Lanralin
             }
         }
 
-        private bool TryCreatDirectory(int tries, string dir)
+        private bool TryCreateDirectory(int tries, string dir)
         {
             DirectoryInfo di = null;
             for (int i = 0; i < tries; i++)
@@ -448,7 +448,7 @@ namespace Lanralin
             return false;
         }
 
-        private bool IsthisStationUpgrade()
+        private bool IsThisStationUpgrade()
         {
             if (!IsSupportedPlatform() || !IsSupportedVersion())
                 return false;
@@ -621,11 +621,9 @@ namespace Lanralin
 
         public void UpdateAceOptions()
         {
-            FileInfo fileInfo = null;
             try
             {
-                fileInfo = new FileInfo(UpgradeFileNameFullPath);
-                SaveLastUpgTime(fileInfo.LastWriteTime);
+                SaveLastUpgTime(new FileInfo(UpgradeFileNameFullPath).LastWriteTime);
             }
             catch
             {
