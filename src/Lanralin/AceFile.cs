@@ -226,8 +226,7 @@ namespace Lanralin
             if (folder == null)
                 return null;
 
-            string sn = AceTextStreamWriter.GetTempFileName(fileName);
-            return Path.Combine(folder, sn);
+            return Path.Combine(folder, AceTextStreamWriter.GetTempFileName(fileName));
         }
 
         // returns true if succcessfll

@@ -57,32 +57,32 @@ namespace Lanralin
             {
                 try
                 {
-                    string pathOld = OldPath;
-                    if (string.IsNullOrEmpty(pathOld))
+                    string oldDir = OldPath;
+                    if (string.IsNullOrEmpty(oldDir))
                     {
                         string dir = System.IO.Path.GetDirectoryName(Fname);
                         if (!string.IsNullOrEmpty(dir))
                         {
-                            pathOld = Path.Combine(dir, "Old");
+                            oldDir = Path.Combine(dir, "Old");
                         }
                         else
                         {
-                            pathOld = "Old";
+                            oldDir = "Old";
                         }
 
                     }
 
 
-                    if (!System.IO.Directory.Exists(pathOld))
+                    if (!System.IO.Directory.Exists(oldDir))
                     {
-                        System.IO.Directory.CreateDirectory(pathOld);
+                        System.IO.Directory.CreateDirectory(oldDir);
                     }
 
-                    string oldPath = System.IO.Path.Combine(pathOld, GetTimedFname(Fname));
-                    if (System.IO.File.Exists(oldPath))
-                        System.IO.File.Delete(oldPath);
+                    string oldFname = System.IO.Path.Combine(oldDir, GetTimedFname(Fname));
+                    if (System.IO.File.Exists(oldFname))
+                        System.IO.File.Delete(oldFname);
 
-                    System.IO.File.Move(Fname, oldPath);
+                    System.IO.File.Move(Fname, oldFname);
                 }
                 catch (Exception err) { oldMoveErr = err.Message; }
             }
@@ -103,11 +103,10 @@ namespace Lanralin
             string tStamp = System.DateTime.Now.ToString("yyyy.MM.dd-HH.mm.ss");
 
             string ext = Path.GetExtension(fname);
-            string newFname = String.Format("{0}{1}{2}",
-                                            Path.GetFileNameWithoutExtension(Path.GetFileName(fname)),
-                                            tStamp,
-                                            ext);
-            return newFname;
+            return String.Format("{0}{1}{2}",
+                                 Path.GetFileNameWithoutExtension(Path.GetFileName(fname)),
+                                 tStamp,
+                                 ext);
         }
 
         // returns a non exsisting temp file name 
@@ -119,19 +118,19 @@ namespace Lanralin
             string baseName = System.IO.Path.GetFileNameWithoutExtension(fname) + System.Guid.NewGuid().ToString();
             string baseNameFname = System.IO.Path.Combine(dir, baseName);
 
-            string nonExstingPath = "";
-            int maxTryies = 100;
+            string nonExistingPath = "";
+            int maxTries = 100;
             int i = 0;
-            for (; i < maxTryies; i++)
+            for (; i < maxTries; i++)
             {
-                nonExstingPath = string.Format("{0}{1}{2}", baseNameFname, (i == 0 ? "" : i.ToString()), ext);
-                if (!System.IO.File.Exists(nonExstingPath))
+                nonExistingPath = string.Format("{0}{1}{2}", baseNameFname, (i == 0 ? "" : i.ToString()), ext);
+                if (!System.IO.File.Exists(nonExistingPath))
                     break;
             }
-            if (i >= maxTryies)
+            if (i >= maxTries)
                 throw new System.Exception("AceTextStreamWriter: could not get temp file name");
 
-            return nonExstingPath;
+            return nonExistingPath;
         }
 
         public void Dispose()
